@@ -1,0 +1,9 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Melteria.MiniEmr.PatientVault;
+
+public interface IVaultBranchScope
+{
+    Task<Guid?> GetEnforcedBranchIdAsync();
+}
