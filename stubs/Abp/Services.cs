@@ -87,9 +87,7 @@ namespace Volo.Abp.AutoMapper
             return services.AddSingleton<IMapper>(serviceProvider =>
             {
                 var options = serviceProvider.GetRequiredService<IOptions<AbpAutoMapperOptions>>().Value;
-                var configuration = new MapperConfiguration(
-                    expression => expression.AddMaps(options.Assemblies),
-                    serviceProvider.GetRequiredService<ILoggerFactory>());
+                var configuration = new MapperConfiguration(expression => expression.AddMaps(options.Assemblies));
                 if (options.Validate)
                 {
                     configuration.AssertConfigurationIsValid();
