@@ -33,11 +33,6 @@ namespace Volo.Abp.Domain.Entities
     {
     }
 
-    public abstract class CreationAuditedAggregateRoot<TKey> : AggregateRoot<TKey>, IHasCreationTime
-    {
-        public virtual DateTime CreationTime { get; protected set; }
-    }
-
     public class EntityNotFoundException : AbpException
     {
         public EntityNotFoundException(Type entityType, object? id)
@@ -50,6 +45,14 @@ namespace Volo.Abp.Domain.Entities
         public Type EntityType { get; }
 
         public object? Id { get; }
+    }
+}
+
+namespace Volo.Abp.Domain.Entities.Auditing
+{
+    public abstract class CreationAuditedAggregateRoot<TKey> : AggregateRoot<TKey>, IHasCreationTime
+    {
+        public virtual DateTime CreationTime { get; protected set; }
     }
 }
 
