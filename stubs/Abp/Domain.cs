@@ -76,7 +76,7 @@ namespace Volo.Abp.Domain.Repositories
     {
         Task<IQueryable<TEntity>> GetQueryableAsync();
 
-        Task<IQueryable<TEntity>> WithDetailsAsync(params Expression<Func<TEntity, object>>[] propertySelectors);
+        Task<IQueryable<TEntity>> WithDetailsAsync(params Expression<Func<TEntity, object?>>[] propertySelectors);
 
         Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false);
 
@@ -98,7 +98,7 @@ namespace Volo.Abp.Domain.Repositories
         public Task<IQueryable<TEntity>> GetQueryableAsync() => Task.FromResult(Rows.ToList().AsQueryable());
 
         // Every row is held whole in memory, so details are always loaded.
-        public Task<IQueryable<TEntity>> WithDetailsAsync(params Expression<Func<TEntity, object>>[] propertySelectors) =>
+        public Task<IQueryable<TEntity>> WithDetailsAsync(params Expression<Func<TEntity, object?>>[] propertySelectors) =>
             GetQueryableAsync();
 
         public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false) =>
