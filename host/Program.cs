@@ -30,7 +30,6 @@ using Volo.Abp.MultiTenancy;
 
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web)
 {
-    WriteIndented = true,
     Converters = { new JsonStringEnumConverter() },
 };
 var input = JsonNode.Parse(File.ReadAllText(args[0]))!.AsObject();
