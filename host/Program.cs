@@ -17,7 +17,6 @@ using Melteria.Ris;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
 using Melteria.UserManagement.Patient;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Volo.Abp;
@@ -48,10 +47,10 @@ Load<ServiceQuestionsDto>("serviceQuestions");
 Load<StoredFileDto>("files");
 services.GetRequiredService<PermissionAuthorizationService>().GrantedPermissions
     .UnionWith(Read<List<string>>("grantedPermissions") ?? []);
-((FeatureChecker)services.GetRequiredService<IFeatureChecker>()).EnabledFeatures
+services.GetRequiredService<FeatureChecker>().EnabledFeatures
     .UnionWith(Read<List<string>>("enabledFeatures") ?? []);
-((CurrentTenant)services.GetRequiredService<ICurrentTenant>()).Id = Read<Guid?>("tenantId");
-((CurrentAuthorityBranch)services.GetRequiredService<ICurrentAuthorityBranch>()).Id = Read<Guid?>("currentBranchId");
+services.GetRequiredService<CurrentTenant>().Id = Read<Guid?>("tenantId");
+services.GetRequiredService<CurrentAuthorityBranch>().Id = Read<Guid?>("currentBranchId");
 
 var serviceTypes = typeof(MiniEmrApplicationModule).Assembly.GetTypes().Where(t => t.IsInterface).ToList();
 foreach (var call in input["calls"]!.AsArray())
