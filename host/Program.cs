@@ -27,30 +27,13 @@ using Volo.Abp.Features;
 using Volo.Abp.Modularity;
 using Volo.Abp.MultiTenancy;
 
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web)
-{
-    Converters = { new JsonStringEnumConverter() },
-};
 var input = JsonNode.Parse(File.ReadAllText(args[0]))!.AsObject();
 
 using var application = await AbpApplicationFactory.CreateAsync<HostModule>(options =>
     options.Services.AddLogging(logging => logging.AddSimpleConsole(console => console.SingleLine = true)));
 await application.InitializeAsync();
 var services = application.ServiceProvider;
-
-var store = services.GetRequiredService<InMemoryDataStore>();
-Load<OrderEntity>("orders");
-Load<OrderServiceEntity>("orderServices");
-Load<OrderMoneyEntity>("money");
-Load<PatientDto>("patients");
-Load<ServiceQuestionsDto>("serviceQuestions");
-Load<StoredFileDto>("files");
-services.GetRequiredService<PermissionAuthorizationService>().GrantedPermissions
-    .UnionWith(Read<List<string>>("grantedPermissions") ?? []);
-services.GetRequiredService<FeatureChecker>().EnabledFeatures
-    .UnionWith(Read<List<string>>("enabledFeatures") ?? []);
-services.GetRequiredService<CurrentTenant>().Id = Read<Guid?>("tenantId");
-services.GetRequiredService<CurrentAuthorityBranch>().Id = Read<Guid?>("currentBranchId");
+HostModule.LoadInput(services, input);
 
 var serviceTypes = typeof(MiniEmrApplicationModule).Assembly.GetTypes().Where(t => t.IsInterface).ToList();
 foreach (var call in input["calls"]!.AsArray())
@@ -63,12 +46,12 @@ foreach (var call in input["calls"]!.AsArray())
         var serviceType = serviceTypes.Single(t => t.Name == serviceName);
         var method = serviceType.GetMethod(methodName)!;
         var arguments = method.GetParameters()
-            .Select(p => call["args"]?[p.Name!]?.Deserialize(p.ParameterType, json))
+            .Select(p => call["args"]?[p.Name!]?.Deserialize(p.ParameterType, HostModule.Json))
             .ToArray();
         var task = (Task)method.Invoke(services.GetRequiredService(serviceType), arguments)!;
         await task;
         var result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
-        Console.WriteLine(JsonSerializer.Serialize(result is IRemoteStreamContent content ? Save(content) : result, json));
+        Console.WriteLine(JsonSerializer.Serialize(result is IRemoteStreamContent content ? Save(content) : result, HostModule.Json));
     }
     catch (Exception exception)
     {
@@ -78,10 +61,6 @@ foreach (var call in input["calls"]!.AsArray())
 }
 
 await application.ShutdownAsync();
-
-void Load<T>(string name) => store.Set<T>().AddRange(Read<List<T>>(name) ?? []);
-
-T? Read<T>(string name) => input[name] is { } node ? node.Deserialize<T>(json) : default;
 
 object Save(IRemoteStreamContent content)
 {
@@ -97,4 +76,32 @@ object Save(IRemoteStreamContent content)
 [DependsOn(typeof(MiniEmrApplicationModule), typeof(StandInsModule))]
 public class HostModule : AbpModule
 {
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    /// <summary>
+    /// Puts the input's outside data into the stand-ins' store and sets their settings.
+    /// </summary>
+    public static void LoadInput(IServiceProvider services, JsonObject input)
+    {
+        var store = services.GetRequiredService<InMemoryDataStore>();
+        Load<OrderEntity>("orders");
+        Load<OrderServiceEntity>("orderServices");
+        Load<OrderMoneyEntity>("money");
+        Load<PatientDto>("patients");
+        Load<ServiceQuestionsDto>("serviceQuestions");
+        Load<StoredFileDto>("files");
+        services.GetRequiredService<PermissionAuthorizationService>().GrantedPermissions
+            .UnionWith(Read<List<string>>("grantedPermissions") ?? []);
+        services.GetRequiredService<FeatureChecker>().EnabledFeatures
+            .UnionWith(Read<List<string>>("enabledFeatures") ?? []);
+        services.GetRequiredService<CurrentTenant>().Id = Read<Guid?>("tenantId");
+        services.GetRequiredService<CurrentAuthorityBranch>().Id = Read<Guid?>("currentBranchId");
+
+        void Load<T>(string name) => store.Set<T>().AddRange(Read<List<T>>(name) ?? []);
+
+        T? Read<T>(string name) => input[name] is { } node ? node.Deserialize<T>(Json) : default;
+    }
 }

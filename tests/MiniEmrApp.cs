@@ -1,25 +1,14 @@
 /*
  * Starts the module as the console host joins it (HostModule: MiniEmrApplicationModule with the
- * stand-ins) and loads host/sample.json's data and settings into it. The ids below are the
- * sample's.
+ * stand-ins) and loads host/sample.json's data and settings into it as the host does. The ids
+ * below are the sample's.
  */
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using AbpExt.FileManagement.Files;
-using Melteria.Masterdata.Service;
-using Melteria.Ris;
-using Melteria.Ris.Order;
-using Melteria.Ris.OrderService;
-using Melteria.UserManagement.Patient;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 using Volo.Abp.Authorization;
-using Volo.Abp.Data;
 using Volo.Abp.EventBus;
 using Volo.Abp.Features;
-using Volo.Abp.MultiTenancy;
-using AbpExt.BranchAuthority.Abstractions;
 
 namespace Melteria.MiniEmr.Tests;
 
@@ -52,23 +41,8 @@ public sealed class MiniEmrApp : IAsyncDisposable
         var application = await AbpApplicationFactory.CreateAsync<HostModule>(options =>
             options.Services.AddSingleton(typeof(ILocalEventHandler<>), typeof(EventLog<>)));
         await application.InitializeAsync();
-        var app = new MiniEmrApp(application);
-
-        var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
-        var input = JsonNode.Parse(System.IO.File.ReadAllText("sample.json"))!;
-        var store = app.Get<InMemoryDataStore>();
-        void Load<T>(string name) => store.Set<T>().AddRange(input[name].Deserialize<List<T>>(json)!);
-        Load<OrderEntity>("orders");
-        Load<OrderServiceEntity>("orderServices");
-        Load<OrderMoneyEntity>("money");
-        Load<PatientDto>("patients");
-        Load<ServiceQuestionsDto>("serviceQuestions");
-        Load<StoredFileDto>("files");
-        app.Permissions.UnionWith(input["grantedPermissions"].Deserialize<List<string>>()!);
-        app.Features.UnionWith(input["enabledFeatures"].Deserialize<List<string>>()!);
-        app.Get<CurrentTenant>().Id = input["tenantId"].Deserialize<Guid>();
-        app.Get<CurrentAuthorityBranch>().Id = input["currentBranchId"].Deserialize<Guid>();
-        return app;
+        HostModule.LoadInput(application.ServiceProvider, JsonNode.Parse(System.IO.File.ReadAllText("sample.json"))!.AsObject());
+        return new MiniEmrApp(application);
     }
 
     public T Get<T>() where T : notnull => _application.ServiceProvider.GetRequiredService<T>();
