@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Volo.Abp.Ddd.Domain package and its data layer, which are not served: entity
- * bases, EntityNotFoundException, IRepository kept in memory for the application's lifetime, and
- * the async queryable executer.
+ * bases, EntityNotFoundException, IRepository kept in memory for the application's lifetime (its
+ * reads leave out other tenants' rows, as ABP's multi-tenant data filter does), and the async
+ * queryable executer.
  */
 using System.Collections;
 using System.Collections.Concurrent;
@@ -95,17 +96,21 @@ namespace Volo.Abp.Domain.Repositories
     {
         private List<TEntity> Rows => store.Set<TEntity>();
 
-        public Task<IQueryable<TEntity>> GetQueryableAsync() => Task.FromResult(Rows.ToList().AsQueryable());
+        // The rows that reads see: an IMultiTenant row only when it is the current tenant's.
+        private IQueryable<TEntity> Visible =>
+            Rows.Where(x => x is not IMultiTenant row || row.TenantId == currentTenant.Id).ToList().AsQueryable();
+
+        public Task<IQueryable<TEntity>> GetQueryableAsync() => Task.FromResult(Visible);
 
         // Every row is held whole in memory, so details are always loaded.
         public Task<IQueryable<TEntity>> WithDetailsAsync(params Expression<Func<TEntity, object?>>[] propertySelectors) =>
             GetQueryableAsync();
 
         public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false) =>
-            Task.FromResult(Rows.AsQueryable().Where(predicate).ToList());
+            Task.FromResult(Visible.Where(predicate).ToList());
 
         public Task<TEntity?> FindAsync(Expression<Func<TEntity, bool>> predicate) =>
-            Task.FromResult(Rows.AsQueryable().SingleOrDefault(predicate));
+            Task.FromResult(Visible.SingleOrDefault(predicate));
 
         public Task<TEntity> InsertAsync(TEntity entity)
         {
