@@ -44,7 +44,7 @@ public class LabAnswersTests
     }
 
     [Fact]
-    public async Task Answers_are_read_with_the_edit_permission_only()
+    public async Task Answers_are_read_and_updated_with_the_edit_permission_only()
     {
         await using var app = await StartAsync();
         await app.Get<ILabAnswerRecorder>().RecordAsync(Order(1), Mara, [Line(1, "fasting=true")]);
@@ -55,6 +55,7 @@ public class LabAnswersTests
 
         answers.ShouldBe([new LabAnswerDto("fasting", "Have you fasted?", Enums.LabQuestionTypeEnum.YesNo, "true", false)]);
         await Should.ThrowAsync<AbpAuthorizationException>(() => questionnaire.GetAnswersAsync(OrderService(1)));
+        await Should.ThrowAsync<AbpAuthorizationException>(() => questionnaire.UpdateAnswersAsync(OrderService(1), new UpdateLabAnswersDto { Answers = Answers("pregnant=false;fasting=false") }));
     }
 
     [Fact]

@@ -97,6 +97,7 @@ public class LabQuestionnaireAppService : MiniEmrAppService, ILabQuestionnaireAp
         return Result.Ok(answerSets.SelectMany(x => x.Answers).ToList()).ToResultDto();
     }
 
+    [Authorize("MiniEmr.LabAnswers.Edit")]
     public async Task<ResultDto> UpdateAnswersAsync(Guid orderServiceId, UpdateLabAnswersDto input)
     {
         var orderService = await _orderServiceRepository.FindAsync(x => x.Id == orderServiceId);
