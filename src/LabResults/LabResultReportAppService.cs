@@ -181,9 +181,8 @@ public class LabResultReportAppService : ApplicationService, ILabResultReportApp
             throw new EntityNotFoundException(typeof(LabOrderLineEntity), orderServiceId);
 
         var paid = await _paidGate.GetPaidByOrderIdAsync(new[] { order.Id });
-        var hasValue = paid.TryGetValue(order.Id, out var foundPaid);
         // A missing entry and an unpaid entry are treated alike as unpaid.
-        var visitPaid = hasValue && foundPaid;
+        var visitPaid = paid.TryGetValue(order.Id, out var foundPaid) && foundPaid;
 
         var serviceStatus = order.Services.First(x => x.OrderServiceId == orderServiceId).Status;
         // CanViewUnpaidAsync is queried only for an unpaid line because of short-circuiting. An
