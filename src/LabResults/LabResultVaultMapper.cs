@@ -2,7 +2,7 @@
  * Builds the patient-record view of a lab order line: its status and order-error fields, the paid
  * flag, and its result versions. These are split into one current version with its values and the
  * remaining versions, newest first, without values. When canSeeResults is false, versions is never
- * read. The DTO then gets true in the flag after isPaid, no current version and an empty list.
+ * read. The DTO is then marked locked, with no current version and an empty history.
  */
 using Melteria.MiniEmr.PatientVault;
 using Volo.Abp;
